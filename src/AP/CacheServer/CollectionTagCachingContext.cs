@@ -55,7 +55,7 @@ namespace Quaretix.InShop.Modules
                     option = getTagCachingOption(tagName);
                 }
 
-                _tagCachingOption |= value.Option;
+                _tagCachingOption |= option;
             }
         }
         virtual public void SetTagCachingValidity(DateTime validTo)

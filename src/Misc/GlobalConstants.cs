@@ -1,0 +1,8 @@
+namespace Quaretix.InShop.Misc.GlobalConstants
+{
+    public enum TemplatePosition
+    {
+        HeaderBottom,
+        FooterTop
+    }
+}
