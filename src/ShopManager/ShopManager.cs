@@ -332,6 +332,9 @@ namespace Quaretix.InShop.ShopManager
             if (page == null || string.IsNullOrEmpty(markup))
                 return markup;
 
+            // Mono compiles parsed markup only without line pragmas
+            if (!markup.TrimStart().StartsWith("<%@"))
+                markup = "<%@ Control LinePragmas=\"false\" %>" + markup;
             Container container = new Container(page);
             container.Controls.Add(page.ParseControl(markup));
             StringBuilder sb = new StringBuilder();

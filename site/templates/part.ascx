@@ -1,0 +1,2 @@
+<%@ Control LinePragmas="false" %>
+<i>part.ascx, level <shop:GetValue PropertyName="ActualLevelID" runat="server" /></i>

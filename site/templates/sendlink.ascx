@@ -1,0 +1,2 @@
+<%@ Control LinePragmas="false" %>
+<i>sendlink.ascx</i>
