@@ -33,6 +33,21 @@ namespace Quaretix.InShop.Tests
         }
 
         [Fact]
+        public void TagParamsParseOnlyParseableShopValues()
+        {
+            // without a page the parser renders the markup as it is, trimmed
+            const string tag = " <shop:GetValue PropertyName='ActualLevelID' runat='server' /> ";
+            var shopManager = new ShopManager.ShopManager("test");
+
+            var parameters = shopManager.GetTagParams(new MultiSelect { Name = tag, Mode = tag });
+            Assert.Equal(tag, parameters["Name"]);
+            Assert.Equal(tag, parameters["Mode"]);
+            Assert.IsType<InShopModuleInfrastructure>(parameters["Infrastructure"]);
+
+            Assert.Equal(tag.Trim(), shopManager.GetTagParams(new EvaluateTagProvider { Parameter1 = tag })["Parameter1"]);
+        }
+
+        [Fact]
         public void RepeaterItemSetIsOneBased()
         {
             Assert.Equal(2, SimpleRepeater.StringToInt32("3"));
