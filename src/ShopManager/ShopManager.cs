@@ -1,8 +1,6 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Configuration;
-using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Reflection;
@@ -11,11 +9,9 @@ using System.Web;
 using System.Web.Hosting;
 using System.Web.UI;
 using System.Web.UI.WebControls;
-using System.Xml;
 using Quaretix.InShop.BusinessLayer;
 using Quaretix.InShop.Misc.Cache;
 using Quaretix.InShop.Misc.General;
-using Quaretix.InShop.Misc.GlobalConstants;
 using Quaretix.InShop.Modules;
 
 namespace Quaretix.InShop.ShopManager
