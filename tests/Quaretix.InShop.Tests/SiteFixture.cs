@@ -79,6 +79,14 @@ namespace Quaretix.InShop.Tests
             return body;
         }
 
+        public string Post(string path, System.Collections.Generic.Dictionary<string, string> fields)
+        {
+            var response = _client.PostAsync(Url(path), new FormUrlEncodedContent(fields)).Result;
+            string body = response.Content.ReadAsStringAsync().Result;
+            Assert.True(response.StatusCode == HttpStatusCode.OK, path + " answered " + response.StatusCode + ": " + body);
+            return body;
+        }
+
         /// <summary>
         /// marks a site file as edited now
         /// </summary>

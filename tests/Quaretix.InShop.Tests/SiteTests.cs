@@ -163,6 +163,22 @@ namespace Quaretix.InShop.Tests
         }
 
         [Fact]
+        public void PostedSelectListsKeepTheChoicesMade()
+        {
+            const string path = "Default.aspx?Job=12&Action=DoChangeLevel&Level=4&lvl=8&lvlc=7&lvlr=8";
+            string form = _site.Get(path);
+            var fields = new System.Collections.Generic.Dictionary<string, string> { { "lvl", "7" }, { "lvlr", "7" }, { "lvlc_1", "8" } };
+            foreach (string hidden in new[] { "__VIEWSTATE", "__EVENTVALIDATION" })
+                fields[hidden] = Regex.Match(form, "id=\"" + hidden + "\" value=\"([^\"]*)\"").Groups[1].Value;
+
+            string page = _site.Post(path, fields);
+            Assert.Contains("<option selected=\"selected\" value=\"7\">Business laptops</option>", page);
+            Assert.Matches("type=\"radio\" name=\"lvlr\"[^>]*checked=\"checked\" value=\"7\"", page);
+            Assert.DoesNotMatch("name=\"lvlc_0\"[^>]*checked", page);
+            Assert.Matches("type=\"checkbox\" name=\"lvlc_1\"[^>]*checked=\"checked\" value=\"8\"", page);
+        }
+
+        [Fact]
         public void CountedOptionsDisableEmptyOnes()
         {
             string page = job(13, "&Action=DoChangeLevel&Level=6");
