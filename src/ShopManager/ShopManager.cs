@@ -405,21 +405,19 @@ namespace Quaretix.InShop.ShopManager
             control.DataValueField = "Value";
             control.DataBind();
 
-            List<string> selected = new List<string>();
+            // on a POST the posted choice (the list's field, or CheckList's boxes name_0, name_1, ...), else the query string's
+            List<string> values = new List<string>();
+            int index;
             if (request != null && request.HttpMethod == "POST")
-            {
-                // the posted choice: the list's field, or CheckList's boxes name_0, name_1, ...
-                int index;
                 foreach (string key in request.Form.AllKeys)
                     if (key != null && (key.Equals(name, StringComparison.OrdinalIgnoreCase)
                         || key.StartsWith(name + "_", StringComparison.OrdinalIgnoreCase) && int.TryParse(key.Substring(name.Length + 1), out index)))
-                        foreach (string value in request.Form.GetValues(key))
-                            selected.AddRange(value.Split(','));
-            }
-            string[] values = request == null || selected.Count > 0 ? null : request.QueryString.GetValues(name) ?? request.Form.GetValues(name);
-            if (values != null)
-                foreach (string value in values)
-                    selected.AddRange(value.Split(','));
+                        values.AddRange(request.Form.GetValues(key));
+            if (values.Count == 0 && request != null)
+                values.AddRange(request.QueryString.GetValues(name) ?? new string[0]);
+            List<string> selected = new List<string>();
+            foreach (string value in values)
+                selected.AddRange(value.Split(','));
             foreach (ListItem item in control.Items)
                 item.Selected = selected.Contains(item.Value);
         }

@@ -73,15 +73,16 @@ namespace Quaretix.InShop.Tests
 
         public string Get(string path)
         {
-            var response = Request(path);
-            string body = response.Content.ReadAsStringAsync().Result;
-            Assert.True(response.StatusCode == HttpStatusCode.OK, path + " answered " + response.StatusCode + ": " + body);
-            return body;
+            return okBody(path, Request(path));
         }
 
         public string Post(string path, System.Collections.Generic.Dictionary<string, string> fields)
         {
-            var response = _client.PostAsync(Url(path), new FormUrlEncodedContent(fields)).Result;
+            return okBody(path, _client.PostAsync(Url(path), new FormUrlEncodedContent(fields)).Result);
+        }
+
+        private static string okBody(string path, HttpResponseMessage response)
+        {
             string body = response.Content.ReadAsStringAsync().Result;
             Assert.True(response.StatusCode == HttpStatusCode.OK, path + " answered " + response.StatusCode + ": " + body);
             return body;
