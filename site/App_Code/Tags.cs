@@ -174,17 +174,20 @@ namespace InShopSite
 
         public override SiteMapNode BuildSiteMap()
         {
-            if (_building)
-                return _buildingRoot;
-            _building = true;
-            try
+            lock (this)
             {
-                return base.BuildSiteMap();
-            }
-            finally
-            {
-                _building = false;
-                _buildingRoot = null;
+                if (_building)
+                    return _buildingRoot;
+                _building = true;
+                try
+                {
+                    return base.BuildSiteMap();
+                }
+                finally
+                {
+                    _building = false;
+                    _buildingRoot = null;
+                }
             }
         }
 

@@ -9,4 +9,5 @@
   <li>q is empty: <shop:EvaluateTagProvider Empty="<shop:GetFormValue Property='q' runat='server' />" runat="server" /></li>
   <li>FileExists ~/templates/job10.ascx: <shop:EvaluateTagProvider FileExists="~/templates/job10.ascx" runat="server" /></li>
   <li>FileExists ~/templates/none.ascx: <shop:EvaluateTagProvider FileExists="~/templates/none.ascx" runat="server" /></li>
+  <li>unknown operator "~": <shop:EvaluateTagProvider Parameter1="1" Operator="~" Parameter2="1" runat="server" /></li>
 </ul>

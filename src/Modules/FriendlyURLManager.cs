@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Text.RegularExpressions;
+using System.Web;
 using Quaretix.InShop.BusinessLayer;
 using Quaretix.InShop.Misc.General;
 
@@ -46,12 +47,14 @@ namespace Quaretix.InShop.Modules
             InShopModuleInfrastructure infrastructure, bool checkEnabled, out string url)
         {
             url = null;
-            if (!Enabled)
+            if (checkEnabled && !Enabled)
                 return false;
             if (obj is Level)
                 url = "~/level/" + ((Level)obj).IDLevel + "/" + urlName(((Level)obj).Name_PlainText) + ".aspx";
             else if (obj is Product)
                 url = "~/product/" + ((Product)obj).IDProduct + "/" + urlName(((Product)obj).Name_PlainText) + ".aspx";
+            if (absolute && url != null)
+                url = new Uri(HttpContext.Current.Request.Url, UrlPath.MakeVirtualPathAppAbsolute(url)).AbsoluteUri;
             return url != null;
         }
 

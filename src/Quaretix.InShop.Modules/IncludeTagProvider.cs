@@ -477,6 +477,7 @@ namespace Quaretix.InShop.Modules
             catch (System.Exception err)
             {
                 SM.SetLastError(err);
+                result = null;
             }
             finally
             {
@@ -626,7 +627,7 @@ namespace Quaretix.InShop.Modules
                                                         container.Text = content;
                                                         IncludeContainer(container, expandedIncludeTemplatePath);
 
-                                                        if (storeToCacheEnabled) SaveTemplateToCache(cacheKey, content, System.DateTime.Now - onStartCache);
+                                                        if (storeToCacheEnabled && content != null) SaveTemplateToCache(cacheKey, content, System.DateTime.Now - onStartCache);
                                                     }
                                                     else
                                                     {
@@ -737,7 +738,7 @@ namespace Quaretix.InShop.Modules
                         {
                             pathMissing = true;
 
-                            if (filePath.EndsWith(".processed"))
+                            if (System.IO.Path.GetFileNameWithoutExtension(filePath).EndsWith(".processed"))
                             {
                                 SM.ReportProcessedPhysTemplatePathMissing(expandedIncludeTemplatePath);
                             }
@@ -755,7 +756,7 @@ namespace Quaretix.InShop.Modules
                 }
                 catch (System.IO.FileNotFoundException)
                 {
-                    if (filePath.EndsWith(".processed")) SM.ReportProcessedPhysTemplatePathMissing(expandedIncludeTemplatePath);
+                    if (System.IO.Path.GetFileNameWithoutExtension(filePath).EndsWith(".processed")) SM.ReportProcessedPhysTemplatePathMissing(expandedIncludeTemplatePath);
                     throw;
                 }
                 catch (System.Exception err)
@@ -870,8 +871,11 @@ namespace Quaretix.InShop.Modules
         private System.Reflection.PropertyInfo[] getPropertyInfoList()
         {
             System.Type type = this.GetType();
-            if (_propertiesList.ContainsKey(type))
-                return _propertiesList[type];
+            lock (_propertiesList)
+            {
+                if (_propertiesList.ContainsKey(type))
+                    return _propertiesList[type];
+            }
 
             return null;
         }
@@ -905,7 +909,7 @@ namespace Quaretix.InShop.Modules
 
             props = list.ToArray();
 
-            lock (this.GetType())
+            lock (_propertiesList)
             {
                 if (!_propertiesList.ContainsKey(typeStart))
                     _propertiesList.Add(typeStart, props);

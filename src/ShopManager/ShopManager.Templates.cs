@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.UI;
 using System.Xml;
@@ -313,7 +314,7 @@ namespace Quaretix.InShop.ShopManager
                     sb.Append(", not cached: " + e.NoCacheReason);
                 sb.AppendLine();
             }
-            return Environment.NewLine + "<!-- InShop timing report" + Environment.NewLine + sb.ToString().Replace("--", "- -") + "-->";
+            return Environment.NewLine + "<!-- InShop timing report" + Environment.NewLine + Regex.Replace(sb.ToString(), "-(?=-)", "- ") + "-->";
         }
         #endregion
     }

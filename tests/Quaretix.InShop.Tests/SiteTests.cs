@@ -142,13 +142,14 @@ namespace Quaretix.InShop.Tests
             Assert.Contains("q is empty: True</li>", page);
             Assert.Contains("FileExists ~/templates/job10.ascx: True</li>", page);
             Assert.Contains("FileExists ~/templates/none.ascx: False</li>", page);
+            Assert.Contains("unknown operator \"~\": Unknown operator &#39;~&#39;</li>", page);
         }
 
         [Fact]
         public void RepeaterRepeatsItsTemplates()
         {
             string page = job(11);
-            Assert.Contains("<ul class=\"box\"><li><b>item 1 of 3</b></li><li>item 2 of 3</li><li><b>item 3 of 3</b></li></ul>", page);
+            Assert.Contains("<ul class=\"box\"><li>item 1 of 3</li><li><b>item 2 of 3</b></li><li>item 3 of 3</li></ul>", page);
             Assert.Contains("<div class=\"box\">item 2 of 2</div><div class=\"box\">item 4 of 2</div>", page);
         }
 
@@ -225,6 +226,10 @@ namespace Quaretix.InShop.Tests
             Assert.Contains("~/templates/job8.ascx: included 1, cache hits 0, missing paths 0", page);
             Assert.Contains("LevelList ~/templates/job8.ascx#: loaded from cache", page);
             Assert.DoesNotContain("InShop timing report", job(8));
+
+            string report = Regex.Match(job(6, "&Action=dosearch&searchphrase=usb---c&ShowTimes=1"), "<!-- InShop timing report(.*)-->", RegexOptions.Singleline).Groups[1].Value;
+            Assert.Contains("products whose name contains 'usb- - -c'", report);
+            Assert.DoesNotContain("--", report);
         }
     }
 }

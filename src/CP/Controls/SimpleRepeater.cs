@@ -115,7 +115,7 @@ namespace Quaretix.InShop.Modules
                     {
                         var item = new SimpleRepeaterItem(i + 1, count);
 
-                        if ((i % 2 == 0) && (alternatingItemTemplate != null))
+                        if ((i % 2 == 1) && (alternatingItemTemplate != null))
                         {
                             alternatingItemTemplate.InstantiateIn(item);
                         }
@@ -133,7 +133,7 @@ namespace Quaretix.InShop.Modules
                     {
                         var item = new SimpleRepeaterItem(itemId + 1, count);
 
-                        if ((itemId % 2 == 0) && (alternatingItemTemplate != null))
+                        if ((itemId % 2 == 1) && (alternatingItemTemplate != null))
                         {
                             alternatingItemTemplate.InstantiateIn(item);
                         }

@@ -24,8 +24,9 @@ namespace Quaretix.InShop.Modules
 				GetTree();
 				base.Render(output); 
 			}
-			catch
+			catch (Exception err)
 			{
+				ShopManager.ShopManager.GetShopManagerForControl(this).LogToDB(err);
 			}
 		}
 

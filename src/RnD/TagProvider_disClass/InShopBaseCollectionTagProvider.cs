@@ -511,15 +511,15 @@ namespace Quaretix.InShop.Modules
                         {
                             string errorDescr = string.Empty;
                             if (!string.IsNullOrEmpty(lastErr.UserMessage))
-                                errorDescr += lastErr.UserMessage;
-                            if (lastErr.LastException != null && lastErr.LastException.Message != errorDescr)
+                                errorDescr += System.Web.HttpUtility.HtmlEncode(lastErr.UserMessage);
+                            if (lastErr.LastException != null && System.Web.HttpUtility.HtmlEncode(lastErr.LastException.Message) != errorDescr)
                             {
                                 if (!string.IsNullOrEmpty(errorDescr))
                                     errorDescr += "<br />";
 
-                                errorDescr += lastErr.LastException.Message;
+                                errorDescr += System.Web.HttpUtility.HtmlEncode(lastErr.LastException.Message);
                             }
-                            LiteralControl l = new LiteralControl(errorDescr + "<br />" + (lastErr.LastException != null ? lastErr.LastException.StackTrace : string.Empty));
+                            LiteralControl l = new LiteralControl(errorDescr);
                             Controls.Add(l);
                         }
 
@@ -1601,7 +1601,7 @@ namespace Quaretix.InShop.Modules
                 }
             }
 
-            if (formFields != null)
+            if (formFields != null && !isFullQueryInCacheKeyRequired())
             {
                 foreach (string varName in formFields)
                 {
@@ -1929,10 +1929,13 @@ namespace Quaretix.InShop.Modules
         private PropertyInfo[] getPropertyInfoList()
         {
             Type t = this.GetType();
-            if (_propertiesList.ContainsKey(t))
-                return _propertiesList[t];
-            else
-                return null;
+            lock (_propertiesList)
+            {
+                if (_propertiesList.ContainsKey(t))
+                    return _propertiesList[t];
+                else
+                    return null;
+            }
         }
         public virtual PropertyInfo[] getProperties()
         {
@@ -1956,7 +1959,7 @@ namespace Quaretix.InShop.Modules
                 t = t.BaseType;
             }
             PropertyInfo[] arr2 = list.ToArray();
-            lock (this.GetType())
+            lock (_propertiesList)
             {
                 if (!_propertiesList.ContainsKey(_t))
                     _propertiesList.Add(_t, arr2);

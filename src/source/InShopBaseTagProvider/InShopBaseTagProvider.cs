@@ -209,10 +209,13 @@ namespace Quaretix.InShop.Modules
         private PropertyInfo[] getPropertyInfoList()
         {
             Type t = GetType();
-            if (_propertiesList.ContainsKey(t))
-                return _propertiesList[t];
-            else 
-                return null;
+            lock (_propertiesList)
+            {
+                if (_propertiesList.ContainsKey(t))
+                    return _propertiesList[t];
+                else 
+                    return null;
+            }
         }
 
         public virtual PropertyInfo[] getProperties()
@@ -238,7 +241,7 @@ namespace Quaretix.InShop.Modules
             } while (true);
 
             PropertyInfo[] arr = lst.ToArray();
-            lock (GetType())
+            lock (_propertiesList)
             {
                 if (!_propertiesList.ContainsKey(org))
                     _propertiesList.Add(org, arr);

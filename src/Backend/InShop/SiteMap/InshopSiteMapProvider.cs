@@ -510,6 +510,7 @@ public class InshopSiteMapProvider : StaticSiteMapProvider
         lock (this)
         {
             _rootNode = null;
+            _nodeImages.Clear();
             base.Clear();
         }
     }

@@ -168,7 +168,8 @@ namespace Quaretix.InShop.Modules
 
                 this.ProcessTagResult(tagResult);
             } catch (Exception e) {
-                LiteralControl ltl = new LiteralControl(e.Message + "\n" + e.StackTrace);
+                SM.LogToDB(e);
+                LiteralControl ltl = new LiteralControl(System.Web.HttpUtility.HtmlEncode(e.Message));
                 this.Controls.Add(ltl);
                 ltl = new LiteralControl(this.Expression);
                 this.Controls.Add(ltl);
@@ -217,8 +218,10 @@ namespace Quaretix.InShop.Modules
         PropertyInfo[] getPropertyInfoList() {
             Type t = this.GetType();
 
-            if (_propertiesList.ContainsKey(t)) return _propertiesList[t];
-            else return null;
+            lock (_propertiesList) {
+                if (_propertiesList.ContainsKey(t)) return _propertiesList[t];
+                else return null;
+            }
         }
 
         public virtual PropertyInfo[] getProperties() {
@@ -244,7 +247,7 @@ namespace Quaretix.InShop.Modules
 
             result = list.ToArray();
 
-            lock (this.GetType()) {
+            lock (_propertiesList) {
                 if (!_propertiesList.ContainsKey(mytype))
                     _propertiesList.Add(mytype, result);
                 else
