@@ -196,15 +196,15 @@ namespace Quaretix.InShop.Modules
             foreach (PropertyInfo p in arr) {
                 if (table.ContainsKey(p.Name)) continue;
                 if (p.Name == "Controls" || p.Name == "SM") continue;
-                bool notBrow = true;
+                bool browsable = true;
                 // bỏ qua các attribute ko cho bind, chỉ xử lý các property cho hiển thị.
                 var attrs = p.GetCustomAttributes(typeof(BrowsableAttribute), true);
                 if (attrs != null && attrs.Length > 0) {
                     var a = attrs[0] as BrowsableAttribute;
-                    notBrow = a.Browsable;
+                    browsable = a.Browsable;
                 }
 
-                if (notBrow && p.Name != "Controls" && p.Name != "SM") {
+                if (browsable && p.Name != "Controls" && p.Name != "SM") {
                     table.Add(p.Name, p);
                     list.Add(p);
                 }

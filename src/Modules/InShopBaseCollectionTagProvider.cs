@@ -356,27 +356,27 @@ namespace Quaretix.InShop.Modules
         {
             InshopCollectionItem ici;
             int pageSizeAsInt = -1;
-            string _tmpStr = Size;
+            string sizeText = Size;
 
             if (_PageIdx == 0)
                 _PageIdx = 1;
 
-            if (!string.IsNullOrEmpty(_tmpStr))
+            if (!string.IsNullOrEmpty(sizeText))
             {
-                if (!Int32.TryParse(_tmpStr, out pageSizeAsInt))
+                if (!Int32.TryParse(sizeText, out pageSizeAsInt))
                 {
-                    if (_tmpStr.ToLower().Contains("shop:"))
+                    if (sizeText.ToLower().Contains("shop:"))
                     {
                         ShopManager.Parser parser = new ShopManager.Parser(this.SM);
-                        object o = parser.Parse(_tmpStr);
+                        object o = parser.Parse(sizeText);
                         if (o != null)
                         {
                             if (o is Int32)
                                 pageSizeAsInt = (int)o;
                             else
                             {
-                                _tmpStr = o.ToString();
-                                Int32.TryParse(_tmpStr, out pageSizeAsInt);
+                                sizeText = o.ToString();
+                                Int32.TryParse(sizeText, out pageSizeAsInt);
                             }
                         }
                     }
@@ -422,7 +422,7 @@ namespace Quaretix.InShop.Modules
             set
             {
                 this._ShowFormBeforeHeader = value;
-                _ShowFormBeforeHeaderIsSett = true;
+                _ShowFormBeforeHeaderIsSet = true;
             }
         }
         /// <summary>
@@ -430,9 +430,9 @@ namespace Quaretix.InShop.Modules
         /// </summary>
         protected bool _ShowFormBeforeHeader = true;
         /// <summary>
-        /// jestli se property nastavovala z tagu. Bylo-li, je v _ShowFormBeforeHeaderIsSett true
+        /// jestli se property nastavovala z tagu. Bylo-li, je v _ShowFormBeforeHeaderIsSet true
         /// </summary>
-        protected bool _ShowFormBeforeHeaderIsSett = false;
+        protected bool _ShowFormBeforeHeaderIsSet = false;
 
         #endregion
 
@@ -489,11 +489,11 @@ namespace Quaretix.InShop.Modules
             string[] originalChain = SM.SwitchTemplateChain(_parentTemplates);
             try
             {
-                int hlpIdx = SM.ErrorList.Count;
+                int errorCount = SM.ErrorList.Count;
 
                 DoProcessCollectionTag();
 
-                if (!_ShowFormBeforeHeaderIsSett)
+                if (!_ShowFormBeforeHeaderIsSet)
                     _ShowFormBeforeHeader = SM.ActualProductListDisplayType.ToLower() == "pricelist";
 
                 Controls.Clear();
@@ -504,7 +504,7 @@ namespace Quaretix.InShop.Modules
                 }
                 else
                 {
-                    if (SM.ErrorList.Count > hlpIdx)
+                    if (SM.ErrorList.Count > errorCount)
                     {
                         Error lastErr = SM.GetLastError();
                         if (lastErr != null)
@@ -668,11 +668,11 @@ namespace Quaretix.InShop.Modules
             bool result = false;
             if (HttpContext.Current != null && HttpContext.Current.Request != null)
             {
-                string _ShowquerySrt = HttpContext.Current.Request.QueryString["ShowQuery"];
-                if (!string.IsNullOrEmpty(_ShowquerySrt))
+                string showQueryText = HttpContext.Current.Request.QueryString["ShowQuery"];
+                if (!string.IsNullOrEmpty(showQueryText))
                 {
                     bool show = false;
-                    if (_ShowquerySrt == "1" || _ShowquerySrt.ToLower() == "true")
+                    if (showQueryText == "1" || showQueryText.ToLower() == "true")
                         show = true;
 
                     if (show)
@@ -1677,7 +1677,7 @@ namespace Quaretix.InShop.Modules
                     priority = 1;
                 
                 string commonHashCode = getCommonPartHashCode(hashCode);
-                string[] userVariables = SM.CacheManager.Get("FormFieldsInKey", commonHashCode, 0, idLanguage, 0, 0,0) as string[];
+                string[] formFields = SM.CacheManager.Get("FormFieldsInKey", commonHashCode, 0, idLanguage, 0, 0,0) as string[];
                 string[] variables = SM.CacheManager.Get("VariablesInKey", commonHashCode, 0, idLanguage, 0, 0,0) as string[];
                 string[] templateParameters = SM.CacheManager.Get("TemplateParametersInKey", commonHashCode, 0, idLanguage, 0, 0, 0) as string[];
                 string[] stateVariables = SM.CacheManager.Get("StateVarsInKey", commonHashCode, 0, idLanguage, 0, 0, 0) as string[];
@@ -1686,29 +1686,29 @@ namespace Quaretix.InShop.Modules
                 bool update = false;
                 string[] savedArray;
                 savedArray = variables;
-                string[] ignored = cachingContext.GetUnsetVariables(EnumVariableTypeForCachingContext.VariableObject);
-                string[] mergedVariables = mergeVariables(savedArray, ignored);
-                variables = mergeVariables(variables, ignored, out update);
+                string[] unsetVariables = cachingContext.GetUnsetVariables(EnumVariableTypeForCachingContext.VariableObject);
+                string[] mergedVariables = mergeVariables(savedArray, unsetVariables);
+                variables = mergeVariables(variables, unsetVariables, out update);
                 if (update)
                     SM.CacheManager.Add("VariablesInKey", commonHashCode, variables, 0, idLanguage, 0, 0, 0, 1, DateTime.Now.AddHours(12), CacheType.Self);
 
                 savedArray = keys;
-                ignored = cachingContext.GetUnsetVariables(EnumVariableTypeForCachingContext.TemplateParameter);
-                keys = mergeVariables(keys, ignored, out update);
+                unsetVariables = cachingContext.GetUnsetVariables(EnumVariableTypeForCachingContext.TemplateParameter);
+                keys = mergeVariables(keys, unsetVariables, out update);
                 if (update)
                     SM.CacheManager.Add("TemplateParametersInKey", commonHashCode, keys, 0, idLanguage, 0, 0, 0, 1, DateTime.Now.AddHours(12), CacheType.Self);
 
-                ignored = cachingContext.GetUnsetVariables(EnumVariableTypeForCachingContext.State);
-                stateVariables = mergeVariables(stateVariables, ignored, out update);
+                unsetVariables = cachingContext.GetUnsetVariables(EnumVariableTypeForCachingContext.State);
+                stateVariables = mergeVariables(stateVariables, unsetVariables, out update);
                 if (update)
                     SM.CacheManager.Add("StateVarsInKey", commonHashCode, stateVariables, 0, idLanguage, 0, 0, 0, 1, DateTime.Now.AddHours(12), CacheType.Self);
 
-                ignored = cachingContext.GetUnsetVariables(EnumVariableTypeForCachingContext.FormField);
-                userVariables = mergeVariables(userVariables, ignored, out update);
+                unsetVariables = cachingContext.GetUnsetVariables(EnumVariableTypeForCachingContext.FormField);
+                formFields = mergeVariables(formFields, unsetVariables, out update);
                 if (update)
-                    SM.CacheManager.Add("FormFieldsInKey", commonHashCode, userVariables, 0, idLanguage, 0, 0, 0, 1, DateTime.Now.AddHours(12), CacheType.Self);
+                    SM.CacheManager.Add("FormFieldsInKey", commonHashCode, formFields, 0, idLanguage, 0, 0, 0, 1, DateTime.Now.AddHours(12), CacheType.Self);
 
-                variablesKey = getVariablesKey(hashCode, variables, keys, stateVariables, userVariables, cachingContext);
+                variablesKey = getVariablesKey(hashCode, variables, keys, stateVariables, formFields, cachingContext);
             }
             validTimeInMinutes = getCacheValidMinutes(forLevel == EnumCachingByLevel.ForCurrentLevel);
 
@@ -1908,16 +1908,16 @@ namespace Quaretix.InShop.Modules
             {
                 if (!table.ContainsKey(p.Name))
                 {
-                    bool get = true;
+                    bool browsable = true;
 
                     object[] atts = p.GetCustomAttributes(typeof(System.ComponentModel.BrowsableAttribute), true);
                     if (atts != null && atts.Length > 0)
                     {
                         System.ComponentModel.BrowsableAttribute a = atts[0] as System.ComponentModel.BrowsableAttribute;
-                        get = a.Browsable;
+                        browsable = a.Browsable;
                     }
 
-                    if (get && p.Name != "Controls" && p.Name != "SM")
+                    if (browsable && p.Name != "Controls" && p.Name != "SM")
                     {
                         table.Add(p.Name, p);
                         list.Add(p);
@@ -1945,29 +1945,29 @@ namespace Quaretix.InShop.Modules
 
             Dictionary<string, PropertyInfo> table = new Dictionary<string, PropertyInfo>();
             List<PropertyInfo> list = new List<PropertyInfo>();
-            PropertyInfo[] _p = null;
+            PropertyInfo[] props = null;
 
             Type t = this.GetType();
-            Type _t = t;
+            Type typeStart = t;
             while (true)
             {
-                _p = t.GetProperties(BindingFlags.Public | BindingFlags.DeclaredOnly | BindingFlags.Instance);
-                appendProperties(table, list, _p);
+                props = t.GetProperties(BindingFlags.Public | BindingFlags.DeclaredOnly | BindingFlags.Instance);
+                appendProperties(table, list, props);
                 if (t == typeof(InShopBaseCollectionTagProvider))
                     break;
 
                 t = t.BaseType;
             }
-            PropertyInfo[] arr2 = list.ToArray();
+            PropertyInfo[] result = list.ToArray();
             lock (_propertiesList)
             {
-                if (!_propertiesList.ContainsKey(_t))
-                    _propertiesList.Add(_t, arr2);
+                if (!_propertiesList.ContainsKey(typeStart))
+                    _propertiesList.Add(typeStart, result);
                 else
-                    _propertiesList[_t] = arr2;
+                    _propertiesList[typeStart] = result;
             }
 
-            return arr2;
+            return result;
 
         }
 

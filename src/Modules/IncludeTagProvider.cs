@@ -185,7 +185,7 @@ namespace Quaretix.InShop.Modules
 
             try
             {
-                LayoutInfo LLayoutInfo = EnsureLayoutInfo();
+                LayoutInfo layoutInfo = EnsureLayoutInfo();
 
                 if (tagParams.Contains("TemplatePath")) _templatePath = ((string)(tagParams["TemplatePath"]));
 
@@ -212,7 +212,7 @@ namespace Quaretix.InShop.Modules
                 }
                 else
                 {
-                    if (LLayoutInfo.TemplatesPath.Contains(TemplatePosition.ToString())) result = ((string)(LLayoutInfo.TemplatesPath[TemplatePosition.ToString()]));
+                    if (layoutInfo.TemplatesPath.Contains(TemplatePosition.ToString())) result = ((string)(layoutInfo.TemplatesPath[TemplatePosition.ToString()]));
                 }
             }
             catch (System.Exception err)
@@ -240,21 +240,21 @@ namespace Quaretix.InShop.Modules
             if (System.Web.HttpContext.Current != null)
                 request = ((System.Web.HttpContext.Current != null) ? System.Web.HttpContext.Current.Request : null);
 
-            LayoutInfo LLayoutInfo = null;
+            LayoutInfo layoutInfo = null;
             if (string.IsNullOrEmpty(SM.FrontEndSession["TemplateSet.Directory"].ToString()))
             {
-                LLayoutInfo = SM.GetLayoutInfo(request);
+                layoutInfo = SM.GetLayoutInfo(request);
             }
             else
             {
-                LLayoutInfo = (LayoutInfo)(SM.LoadDataFromPageCache("LayoutInfo"));
-                if (LLayoutInfo == null)
+                layoutInfo = (LayoutInfo)(SM.LoadDataFromPageCache("LayoutInfo"));
+                if (layoutInfo == null)
                 {
-                    LLayoutInfo = (LayoutInfo)SM.GetLayoutInfo(SM.ActualPageIdentifier, request);
+                    layoutInfo = (LayoutInfo)SM.GetLayoutInfo(SM.ActualPageIdentifier, request);
                 }
             }
 
-            return LLayoutInfo;
+            return layoutInfo;
         }
 
         protected override void OnInit(System.EventArgs e)
@@ -291,9 +291,9 @@ namespace Quaretix.InShop.Modules
             string TypeName = t.ToString().ToUpper();
             TypeName = string.Format("$$__{0}_&_", TypeName);
 
-            int authenticationIngerIdentifier = SM.BusinessCore.UserSession.IDAccount;
+            int accountIdentifier = SM.BusinessCore.UserSession.IDAccount;
             int languageIdentifier = SM.ActualLanguageID;
-            object cached = SM.CacheManager.Get(TypeName, cacheKey.ToString(), authenticationIngerIdentifier, languageIdentifier, 0, 0, 0);
+            object cached = SM.CacheManager.Get(TypeName, cacheKey.ToString(), accountIdentifier, languageIdentifier, 0, 0, 0);
 
             if (cached != null && cached is CachedTemplate)
             {
@@ -329,7 +329,7 @@ namespace Quaretix.InShop.Modules
             string TypeName = t.ToString().ToUpper();
             TypeName = string.Format("$$__{0}_&_", TypeName);
 
-            int authenticationIngerIdentifier = SM.BusinessCore.UserSession.IDAccount;
+            int accountIdentifier = SM.BusinessCore.UserSession.IDAccount;
             int languageIdentifier = SM.ActualLanguageID;
             int minutes = 20;
             if (SM.IsAnonymousUser) minutes = 720;
@@ -339,7 +339,7 @@ namespace Quaretix.InShop.Modules
             int mode = 4;
             if (creationDuration.TotalMilliseconds > 1000) mode = 3;
 
-            SM.CacheManager.Add(TypeName, cacheKey.ToString(), ct, authenticationIngerIdentifier, languageIdentifier,
+            SM.CacheManager.Add(TypeName, cacheKey.ToString(), ct, accountIdentifier, languageIdentifier,
                 0, 0, 0, mode,
                 System.DateTime.Now.AddMinutes(minutes), Quaretix.InShop.Misc.Cache.CacheType.PageCache);
         }
@@ -687,10 +687,10 @@ namespace Quaretix.InShop.Modules
                                         case ".htm":
                                         case ".txt":
 
-                                            string content2 = string.Empty;
+                                            string htmlContent = string.Empty;
                                             try
                                             {
-                                                content2 = Quaretix.InShop.Misc.General.StaticFunctions.GetHtml(filePath);
+                                                htmlContent = Quaretix.InShop.Misc.General.StaticFunctions.GetHtml(filePath);
                                             }
                                             catch (System.IO.FileNotFoundException)
                                             {
@@ -702,13 +702,13 @@ namespace Quaretix.InShop.Modules
                                                     bool templateExists2;
                                                     System.DateTime templateDate2;
                                                     filePath = SM.GetPhysTemplatePath(expandedIncludeTemplatePath, out templateExists2, out templateDate2);
-                                                    content2 = Quaretix.InShop.Misc.General.StaticFunctions.GetHtml(filePath);
+                                                    htmlContent = Quaretix.InShop.Misc.General.StaticFunctions.GetHtml(filePath);
                                                 }
                                             }
 
-                                            content2 = content2.Trim();
+                                            htmlContent = htmlContent.Trim();
 
-                                            System.Web.UI.Control ctr = (System.Web.UI.Control)(this.Page.ParseControl(content2));
+                                            System.Web.UI.Control ctr = (System.Web.UI.Control)(this.Page.ParseControl(htmlContent));
                                             if (ctr is Container)
                                                 IncludeContainer((Container)ctr, expandedIncludeTemplatePath);
                                             else

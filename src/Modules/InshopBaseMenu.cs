@@ -69,10 +69,10 @@ namespace Quaretix.InShop.Modules
 			if (this.Page.GetType().GetInterface("Quaretix.InShop.ShopManager.IInShopBasePage") == null)
 				throw new Exception("Control must be placed on IInShopBasePage control!");
 
-			object owoTree = ((IInShopBasePage)this.Page).ShopManager.ProcessTag(MenuName, ((IInShopBasePage)this.Page).ShopManager.GetTagParams(this));
-			if (owoTree is Tree)
+			object tree = ((IInShopBasePage)this.Page).ShopManager.ProcessTag(MenuName, ((IInShopBasePage)this.Page).ShopManager.GetTagParams(this));
+			if (tree is Tree)
 			{
-				PopulateNodes((Tree)owoTree);
+				PopulateNodes((Tree)tree);
 			}
 		}
 

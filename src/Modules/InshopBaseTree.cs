@@ -38,21 +38,21 @@ namespace Quaretix.InShop.Modules
 			InShopModuleParametersTable tParams = null;
 
 			System.Reflection.PropertyInfo[] props = this.GetType().GetProperties();
-			object val1;
+			object value;
 			foreach (System.Reflection.PropertyInfo pi in props)
 			{
-				val1 = pi.GetValue(this, null);
-				if (val1 != null)
+				value = pi.GetValue(this, null);
+				if (value != null)
 				{
 					if (tParams == null) tParams = new InShopModuleParametersTable();
-					tParams.Add(pi.Name, val1);
+					tParams.Add(pi.Name, value);
 				}
 			}
 
-			object owoTree = ((IInShopBasePage)this.Page).ShopManager.ProcessTag(TreeName, tParams);
-			if (owoTree is Tree)
+			object tree = ((IInShopBasePage)this.Page).ShopManager.ProcessTag(TreeName, tParams);
+			if (tree is Tree)
 			{
-				PopulateNodes((Tree)owoTree);
+				PopulateNodes((Tree)tree);
 			}
 		}
 	

@@ -88,22 +88,22 @@ public class InshopSiteMapProvider : StaticSiteMapProvider
             LevelCollection lc = product.ProductLevels;
             for (int i = 0; i < lc.Count; i++)
             {
-                Level levelait = lc[i];
-                if (levelait.Type == LevelType.Parent)
+                Level productLevel = lc[i];
+                if (productLevel.Type == LevelType.Parent)
                 {
                     if (RetVal is null)
                     {
-                        RetVal = levelait;
+                        RetVal = productLevel;
                         if (RetVal.IDLevel == ActualLevel.PrimaryKey)
                         {
                             break;
                         }
-                        if (!levelait.Hidden && !lc[i].ParentLevels.IsHiddenBranch())
+                        if (!productLevel.Hidden && !lc[i].ParentLevels.IsHiddenBranch())
                         {
-                            RetVal = (Level)levelait.ParentLevels.FindByPrimaryKey(ActualLevel.PrimaryKey);
+                            RetVal = (Level)productLevel.ParentLevels.FindByPrimaryKey(ActualLevel.PrimaryKey);
                             if (!(RetVal is null))
                             {
-                                RetVal = levelait;
+                                RetVal = productLevel;
                                 break;
                             }
                         }
@@ -118,19 +118,19 @@ public class InshopSiteMapProvider : StaticSiteMapProvider
                 {
                     for (int k = 0; k < lc.Count; k++)
                     {
-                        Level levelait = lc[k];
-                        if (levelait.Type == LevelType.Parent && !levelait.Hidden)
+                        Level productLevel = lc[k];
+                        if (productLevel.Type == LevelType.Parent && !productLevel.Hidden)
                         {
-                            if (!levelait.Hidden && !levelait.ParentLevels.IsHiddenBranch())
+                            if (!productLevel.Hidden && !productLevel.ParentLevels.IsHiddenBranch())
                             {
-                                if (levelait.IDLevel == ActualLevel.ParentLevels[j].PrimaryKey)
+                                if (productLevel.IDLevel == ActualLevel.ParentLevels[j].PrimaryKey)
                                 {
                                     RetVal = lc[k];
                                     break;
                                 }
                                 else
                                 {
-                                    RetVal = (Level)levelait.ParentLevels.FindByPrimaryKey(ActualLevel.ParentLevels[j].PrimaryKey);
+                                    RetVal = (Level)productLevel.ParentLevels.FindByPrimaryKey(ActualLevel.ParentLevels[j].PrimaryKey);
                                     if (!(RetVal is null))
                                     {
                                         RetVal = lc[k];
