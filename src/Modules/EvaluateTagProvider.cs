@@ -154,7 +154,6 @@ namespace Quaretix.InShop.Modules
                         tagResult = SM.ConvertToSystemType(expression, typeof(bool));
                     } else {
                         // Có parameters cho expression
-                        var paramExpression = inshopParams["Expression"];
                         tagResult = expression;
                     }
                 } else {

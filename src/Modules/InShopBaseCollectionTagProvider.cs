@@ -560,7 +560,7 @@ namespace Quaretix.InShop.Modules
             {
                 bool isLoadedFromCache = false;
                 bool isRandomInTag = false;
-                TimeSpan loadingFromCacheDuration = new TimeSpan(0);
+                TimeSpan loadingFromCacheDuration = TimeSpan.Zero;
                 Stopwatch sw = null;
                 if (currentCachingMode == EnumTagCachingMode.enabled || currentCachingMode == EnumTagCachingMode.auto)
                 {
@@ -582,9 +582,9 @@ namespace Quaretix.InShop.Modules
                     beforeOpeningTime = bc.OpeningTime;
                 }
 
-                TimeSpan openingDuration = new TimeSpan(0);
-                TimeSpan afterOpeningTime = new TimeSpan(0);
-                TimeSpan totalOpeningDuration = new TimeSpan(0);
+                TimeSpan openingDuration = TimeSpan.Zero;
+                TimeSpan afterOpeningTime = TimeSpan.Zero;
+                TimeSpan totalOpeningDuration = TimeSpan.Zero;
                 bool collectionLoadedFromCache = false;
                 string usedQuery = string.Empty;
                 if (!isLoadedFromCache)
@@ -1062,8 +1062,7 @@ namespace Quaretix.InShop.Modules
             if (DataSource == null)
                 return false;
 
-            string hashCode = string.Empty;
-            hashCode = getCacheHashCode(DataSource, forCurrentLevel, isAutoMode);
+            string hashCode = getCacheHashCode(DataSource, forCurrentLevel, isAutoMode);
             if (string.IsNullOrEmpty(hashCode))
                 return false;
 
@@ -1224,14 +1223,12 @@ namespace Quaretix.InShop.Modules
 
         private string getStartupVariablesKey(string mainHashCode)
         {
-            int idAccount = SM.BusinessCore.UserSession.IDAccount;
             int idLanguage = SM.ActualLanguageID;
             bool queryInKey = isFullQueryInCacheKeyRequired();
             
             string variablesKey = string.Empty;
             string commonHashCode = getCommonPartHashCode(mainHashCode);
-            string[] variables = null;
-            variables = SM.CacheManager.Get("VariablesInKey", commonHashCode, 0, idLanguage, 0, 0, 0) as string[];
+            string[] variables = SM.CacheManager.Get("VariablesInKey", commonHashCode, 0, idLanguage, 0, 0, 0) as string[];
             if (variables != null)
             {
                 foreach (string s in variables)
@@ -1307,8 +1304,7 @@ namespace Quaretix.InShop.Modules
             AttributeCollection attributes = SM.LoadDataFromPageCache("CallTemplateParameters") as AttributeCollection;
             if (attributes != null && paramName != null)
             {
-                string value = attributes[paramName.ToLower()];
-                return value;
+                return attributes[paramName.ToLower()];
 
             }
             else
@@ -1358,7 +1354,7 @@ namespace Quaretix.InShop.Modules
         }
         private string GetUserVariable(string name)
         {
-            string nameToSave = "$$_$@@_" + name.ToUpper();
+            string nameToSave = PAGECACHE_CUSTPREFIX + "_" + name.ToUpper();
 
             if (SM.PageCache.ContainsKey(nameToSave))
             {
@@ -1429,8 +1425,7 @@ namespace Quaretix.InShop.Modules
                     result += "$Template=" + curTemplate;
 
                 result += "$$" + this.UniqueID;
-                string prefix = getCurrentProtocol();
-                result += "$" + prefix + getCurrentDomain();
+                result += "$" + getCurrentProtocol() + getCurrentDomain();
 
                 bool queryInKey = isFullQueryInCacheKeyRequired();
                 if (queryInKey)
@@ -1468,8 +1463,7 @@ namespace Quaretix.InShop.Modules
             {
                 maxVersions = 10;
             }
-            Random rnd = new Random();
-            _rndVersion = rnd.Next(maxVersions);
+            _rndVersion = new Random().Next(maxVersions);
             return _rndVersion;
         }
         /// <summary>
@@ -1665,38 +1659,24 @@ namespace Quaretix.InShop.Modules
             string variablesKey = string.Empty;
             if (cachingMode == EnumTagCachingMode.auto)
             {
-                int idAccount = SM.BusinessCore.UserSession.IDAccount;
                 int idLanguage = SM.ActualLanguageID;
 
-                validTimeInMinutes = 20;
-                if (SM.IsAnonymousUser)
-                    validTimeInMinutes = 720;
-
-                int priority = 2; // default medium
-                if (saveData.CreationDuration.TotalMilliseconds > 300.0)
-                    priority = 1;
-                
                 string commonHashCode = getCommonPartHashCode(hashCode);
                 string[] formFields = SM.CacheManager.Get("FormFieldsInKey", commonHashCode, 0, idLanguage, 0, 0,0) as string[];
                 string[] variables = SM.CacheManager.Get("VariablesInKey", commonHashCode, 0, idLanguage, 0, 0,0) as string[];
                 string[] templateParameters = SM.CacheManager.Get("TemplateParametersInKey", commonHashCode, 0, idLanguage, 0, 0, 0) as string[];
                 string[] stateVariables = SM.CacheManager.Get("StateVarsInKey", commonHashCode, 0, idLanguage, 0, 0, 0) as string[];
-                string[] keys = SM.CacheManager.Get("TemplateParametersInKey", commonHashCode, 0, idLanguage, 0, 0, 0) as string[];
 
                 bool update = false;
-                string[] savedArray;
-                savedArray = variables;
                 string[] unsetVariables = cachingContext.GetUnsetVariables(EnumVariableTypeForCachingContext.VariableObject);
-                string[] mergedVariables = mergeVariables(savedArray, unsetVariables);
                 variables = mergeVariables(variables, unsetVariables, out update);
                 if (update)
                     SM.CacheManager.Add("VariablesInKey", commonHashCode, variables, 0, idLanguage, 0, 0, 0, 1, DateTime.Now.AddHours(12), CacheType.Self);
 
-                savedArray = keys;
                 unsetVariables = cachingContext.GetUnsetVariables(EnumVariableTypeForCachingContext.TemplateParameter);
-                keys = mergeVariables(keys, unsetVariables, out update);
+                templateParameters = mergeVariables(templateParameters, unsetVariables, out update);
                 if (update)
-                    SM.CacheManager.Add("TemplateParametersInKey", commonHashCode, keys, 0, idLanguage, 0, 0, 0, 1, DateTime.Now.AddHours(12), CacheType.Self);
+                    SM.CacheManager.Add("TemplateParametersInKey", commonHashCode, templateParameters, 0, idLanguage, 0, 0, 0, 1, DateTime.Now.AddHours(12), CacheType.Self);
 
                 unsetVariables = cachingContext.GetUnsetVariables(EnumVariableTypeForCachingContext.State);
                 stateVariables = mergeVariables(stateVariables, unsetVariables, out update);
@@ -1708,7 +1688,7 @@ namespace Quaretix.InShop.Modules
                 if (update)
                     SM.CacheManager.Add("FormFieldsInKey", commonHashCode, formFields, 0, idLanguage, 0, 0, 0, 1, DateTime.Now.AddHours(12), CacheType.Self);
 
-                variablesKey = getVariablesKey(hashCode, variables, keys, stateVariables, formFields, cachingContext);
+                variablesKey = getVariablesKey(hashCode, variables, templateParameters, stateVariables, formFields, cachingContext);
             }
             validTimeInMinutes = getCacheValidMinutes(forLevel == EnumCachingByLevel.ForCurrentLevel);
 
@@ -1835,13 +1815,11 @@ namespace Quaretix.InShop.Modules
             if (ctrl == null)
                 return null;
 
-            Control found = null;
             if (ctrl.ID == id)
                 return ctrl;
             else
             {
-                found = FindControlRecursiveUp(ctrl.Parent, id);
-                return found;
+                return FindControlRecursiveUp(ctrl.Parent, id);
             }
         }
 
@@ -1856,13 +1834,11 @@ namespace Quaretix.InShop.Modules
             if (ctrl == null)
                 return null;
 
-            Control found = null;
             if (ctrl.GetType().IsSubclassOf(RequestedBaseType))
                 return ctrl;
             else
             {
-                found = FindControlRecursiveUp(ctrl.Parent, RequestedBaseType);
-                return found;
+                return FindControlRecursiveUp(ctrl.Parent, RequestedBaseType);
             }
         }
 

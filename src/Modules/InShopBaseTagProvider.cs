@@ -146,29 +146,25 @@ namespace Quaretix.InShop.Modules
 
         protected Control FindControlRecursiveUp(Control ctrl, string id)
         {
-            Control ctrlResult = null;
             if (ctrl == null)
                 return null;
             if (ctrl.ID == id)
                 return ctrl;
             else
             {
-                ctrlResult = FindControlRecursiveUp(ctrl.Parent, id);
-                return ctrlResult;
+                return FindControlRecursiveUp(ctrl.Parent, id);
             }
         }
 
         protected Control FindControlRecursiveUp(Control ctrl, Type RequestedBaseType)
         {
-            Control ctrlResult = null;
             if (ctrl == null)
                 return null;
             if (ctrl.GetType().IsSubclassOf(RequestedBaseType))
                 return ctrl;
             else
             {
-                ctrlResult = FindControlRecursiveUp(ctrl.Parent, RequestedBaseType);
-                return ctrlResult;
+                return FindControlRecursiveUp(ctrl.Parent, RequestedBaseType);
             }
         }
 

@@ -238,7 +238,7 @@ namespace Quaretix.InShop.Modules
         {
             System.Web.HttpRequest request = null;
             if (System.Web.HttpContext.Current != null)
-                request = ((System.Web.HttpContext.Current != null) ? System.Web.HttpContext.Current.Request : null);
+                request = System.Web.HttpContext.Current.Request;
 
             LayoutInfo layoutInfo = null;
             if (string.IsNullOrEmpty(SM.FrontEndSession["TemplateSet.Directory"].ToString()))
@@ -250,7 +250,7 @@ namespace Quaretix.InShop.Modules
                 layoutInfo = (LayoutInfo)(SM.LoadDataFromPageCache("LayoutInfo"));
                 if (layoutInfo == null)
                 {
-                    layoutInfo = (LayoutInfo)SM.GetLayoutInfo(SM.ActualPageIdentifier, request);
+                    layoutInfo = SM.GetLayoutInfo(SM.ActualPageIdentifier, request);
                 }
             }
 
@@ -287,8 +287,7 @@ namespace Quaretix.InShop.Modules
 #region "Cache in page cache"
         protected object LoadTemplateFromCache(int cacheKey, System.DateTime templateDate)
         {
-            System.Type t = typeof(CachedTemplate);
-            string TypeName = t.ToString().ToUpper();
+            string TypeName = typeof(CachedTemplate).ToString().ToUpper();
             TypeName = string.Format("$$__{0}_&_", TypeName);
 
             int accountIdentifier = SM.BusinessCore.UserSession.IDAccount;
@@ -325,8 +324,7 @@ namespace Quaretix.InShop.Modules
 
         protected void SaveTemplateToCache(int cacheKey, string content, System.TimeSpan creationDuration)
         {
-            System.Type t = typeof(CachedTemplate);
-            string TypeName = t.ToString().ToUpper();
+            string TypeName = typeof(CachedTemplate).ToString().ToUpper();
             TypeName = string.Format("$$__{0}_&_", TypeName);
 
             int accountIdentifier = SM.BusinessCore.UserSession.IDAccount;
@@ -347,10 +345,7 @@ namespace Quaretix.InShop.Modules
 
         private int getRandom(int max)
         {
-            System.Random rnd = new System.Random();
-            int rndInt;
-            rndInt = rnd.Next(max);
-            return rndInt;
+            return new System.Random().Next(max);
         }
 
         private string getCurrentProtocol()
@@ -708,7 +703,7 @@ namespace Quaretix.InShop.Modules
 
                                             htmlContent = htmlContent.Trim();
 
-                                            System.Web.UI.Control ctr = (System.Web.UI.Control)(this.Page.ParseControl(htmlContent));
+                                            System.Web.UI.Control ctr = this.Page.ParseControl(htmlContent);
                                             if (ctr is Container)
                                                 IncludeContainer((Container)ctr, expandedIncludeTemplatePath);
                                             else

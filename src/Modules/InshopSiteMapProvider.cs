@@ -170,8 +170,6 @@ public class InshopSiteMapProvider : StaticSiteMapProvider
     /// </summary>
     private ArrayList CreateDynamicCrumbLinks(ShopManager.ShopManager SM)
     {
-        ArrayList crumbLinks = new ArrayList();
-
         //Get level
         BusinessLayer.Level level = null;
         BusinessLayer.Product product = null;
@@ -219,8 +217,7 @@ public class InshopSiteMapProvider : StaticSiteMapProvider
         GetBCLists(level, product, isSearch ,SM.SearchPhrase ,out arrTitles, out arrLinks, out arrDescripts, out arrImgs);
 
         //Create array list of crumb links
-        crumbLinks = StaticFunctions.CreateCrumbLinks(arrTitles, arrLinks, arrDescripts, arrImgs);
-        return crumbLinks;
+        return StaticFunctions.CreateCrumbLinks(arrTitles, arrLinks, arrDescripts, arrImgs);
     }
 
     private void GetBCLists(Level level, Product product, bool isSearch, string searchPhrase, out ArrayList arrTitles, out ArrayList arrLinks, out ArrayList arrDescripts, out ArrayList arrImgs)
@@ -367,10 +364,6 @@ public class InshopSiteMapProvider : StaticSiteMapProvider
             arrTitles.Add(SearchTitle);
             arrDescripts.Add("");
 
-            Hashtable tParameters = new Hashtable();
-            tParameters.Add("searchphrase", searchPhrase);
-            UrlBuilder ub = new UrlBuilder("dosearch", tParameters);
-
             arrLinks.Add(url);
             arrTitles.Add(searchPhrase);
             arrDescripts.Add(searchPhrase);
@@ -396,7 +389,7 @@ public class InshopSiteMapProvider : StaticSiteMapProvider
 
         if (useAutoPicture && ((objThumbnail == null) || (objThumbnail.ToString() == string.Empty)))
         {
-            objThumbnail = (level as BaseBusinessObject).GetValue("AutoThumbnail") as string;
+            objThumbnail = level.GetValue("AutoThumbnail") as string;
             autoThumbnail = true;
         }
 
@@ -438,8 +431,7 @@ public class InshopSiteMapProvider : StaticSiteMapProvider
         if (string.IsNullOrEmpty(url))
         {
             //javascript call
-            UrlBuilder ub = new UrlBuilder(inAction, inParams);
-            url = ub.Url;
+            url = new UrlBuilder(inAction, inParams).Url;
         }
         return url;
     }
