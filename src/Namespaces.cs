@@ -1,4 +1,4 @@
-// Namespaces the first-commit files import; their types are not used by the tags.
+// Namespaces the tag controls import; their types are not used by the tags.
 namespace ModuleInterface { }
 namespace Quaretix.InShop.GlobalConstants { }
 namespace Quaretix.InShop.Constants { }

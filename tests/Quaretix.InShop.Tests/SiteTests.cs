@@ -4,7 +4,7 @@ using Xunit;
 namespace Quaretix.InShop.Tests
 {
     /// <summary>
-    /// The jobs of JOBS.md, requested from the running shop site
+    /// The jobs of the tag controls (the README's table), requested from the running shop site
     /// </summary>
     [Collection("site")]
     public class SiteTests
