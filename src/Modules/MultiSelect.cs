@@ -61,39 +61,39 @@ namespace Quaretix.InShop.Modules
 
 		protected override void CreateChildControls()
 		{
-            InshopSelectTable dt = null;
+            InshopSelectTable selectTable = null;
             Combo combo = null;
 			RadioList radioList = null;
 			CheckList checkList = null;
 
 			try
 			{
-                dt = (InshopSelectTable)DoProcessTag(this.GetType().Name, SM.GetTagParams(this));
+                selectTable = (InshopSelectTable)DoProcessTag(this.GetType().Name, SM.GetTagParams(this));
 			}
 			catch (Exception exc)
 			{
 				SM.SetLastError(exc);
 			}
 
-			if (dt != null)
+			if (selectTable != null)
 			{
 				switch (_Mode.ToLower())
 				{
 					case "combobox":
 						combo = new Combo();
-                        SM.FillDataBoundControl(this.Name, combo, dt);
+                        SM.FillDataBoundControl(this.Name, combo, selectTable);
 						break;
 
 					case "checkboxlist":
 						checkList = new CheckList();
-                        SM.FillDataBoundControl(this.Name, checkList, dt);
+                        SM.FillDataBoundControl(this.Name, checkList, selectTable);
 						if (_ListStyle.ToLower().CompareTo("horizontal") == 0)
 							checkList.RepeatDirection = RepeatDirection.Horizontal;
 						break;
 
 					default:
 						radioList = new RadioList();
-                        SM.FillDataBoundControl(this.Name, radioList, dt);
+                        SM.FillDataBoundControl(this.Name, radioList, selectTable);
                         if (_ListStyle.ToLower().CompareTo("horizontal") == 0)
 							radioList.RepeatDirection = RepeatDirection.Horizontal;
 						break;

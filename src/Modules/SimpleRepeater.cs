@@ -95,8 +95,8 @@ namespace Quaretix.InShop.Modules
             int[] itemsToShow = null;
             if (!String.IsNullOrEmpty(ItemSet))
             {
-                string[] sr = ItemSet.Trim().Split(',');
-                itemsToShow = Array.ConvertAll<string, int>(sr, StringToInt32);
+                string[] itemNumbers = ItemSet.Trim().Split(',');
+                itemsToShow = Array.ConvertAll<string, int>(itemNumbers, StringToInt32);
                 count = itemsToShow.Length;
             }
 
