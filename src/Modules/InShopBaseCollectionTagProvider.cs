@@ -1610,12 +1610,6 @@ namespace Quaretix.InShop.Modules
             return variablesKey;
         }
 
-        string[] mergeVariables(string[] prevVariables, string[] currentVariables)
-        {
-            bool ignored = false;
-            return mergeVariables(prevVariables, currentVariables, out ignored);
-
-        }
         string[] mergeVariables(string[] prevVariables, string[] currentVariables, out bool isChange)
         {
             isChange = false;
@@ -1654,8 +1648,6 @@ namespace Quaretix.InShop.Modules
             if (string.IsNullOrEmpty(hashCode))
                 return false;
 
-            int validTimeInMinutes;
-
             string variablesKey = string.Empty;
             if (cachingMode == EnumTagCachingMode.auto)
             {
@@ -1690,7 +1682,7 @@ namespace Quaretix.InShop.Modules
 
                 variablesKey = getVariablesKey(hashCode, variables, templateParameters, stateVariables, formFields, cachingContext);
             }
-            validTimeInMinutes = getCacheValidMinutes(forLevel == EnumCachingByLevel.ForCurrentLevel);
+            int validTimeInMinutes = getCacheValidMinutes(forLevel == EnumCachingByLevel.ForCurrentLevel);
 
             if (!string.IsNullOrEmpty(variablesKey))
                 hashCode = hashCode + "?" + variablesKey;
